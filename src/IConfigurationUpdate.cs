@@ -1,0 +1,7 @@
+namespace YATS
+{
+	public interface IConfigurationUpdate
+	{
+		void Update();
+	}
+}
