@@ -143,13 +143,13 @@ namespace YATS
 		}
 
 		/// <summary>
-		/// This constructor leaves Assembly and LineNumber null and ignores the lineNumber
-		/// argument.
+		/// This constructor leaves Assembly null.
 		/// </summary>
 		public LocationInfo(string className, string methodName, string fileName, string lineNumber)
 		{
 			m_className = className;
 			m_fileName = fileName;
+			m_lineNumber = lineNumber;
 			m_methodName = methodName;
 			m_fullInfo = m_className + "." + m_methodName + " " + m_fileName;
 		}

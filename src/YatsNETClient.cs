@@ -61,11 +61,11 @@ namespace YATS
 					{
 						while (System.Runtime.InteropServices.Marshal.ReleaseComObject(m_IYatsNETClientObj) > 0);
 					}
-					// Cleared even if the release loop throws, so a second call does nothing.
-					m_IYatsNETClientObj = null;
 				}
 				finally
 				{
+					// Cleared even if the release loop throws, so a second call does nothing.
+					m_IYatsNETClientObj = null;
 					Monitor.Exit(yatsNetClientMonitorObject);
 				}
 			}

@@ -226,7 +226,7 @@ namespace YATS
 		/// </summary>
 		/// <param name="Message">The message.</param>
 		/// <param name="Category">A category that should be defined in the YatsTraceVariables.</param>
-		public virtual void Write( String Message, String Category )
+		public override void Write( String Message, String Category )
 		{
 			StringBuilder sb = new StringBuilder( Category );
 			sb.Append( ": " );
@@ -247,7 +247,7 @@ namespace YATS
 		/// Use this function to write the type of the object passed.
 		/// </summary>
 		/// <param name="Obj">Any kind of object</param>
-		public virtual void Write( object Obj )
+		public override void Write( object Obj )
 		{
 			// Throws NullReferenceException on a null Obj; only the type name is written, never
 			// the value.
@@ -260,7 +260,7 @@ namespace YATS
 		/// </summary>
 		/// <param name="Message">The message.</param>
 		/// <param name="Category">A category that should be defined in the YatsTraceVariables.</param>
-		public virtual void WriteLine( String Message, String Category )
+		public override void WriteLine( String Message, String Category )
 		{
 			StringBuilder sb = new StringBuilder( Category );
 			sb.Append( ": " );
@@ -273,7 +273,7 @@ namespace YATS
 		/// Same as Write, but after the log output a new row will be used for the next message.
 		/// </summary>
 		/// <param name="Obj">Any kind of object</param>
-		public virtual void WriteLine( object Obj, string Message )
+		public override void WriteLine( object Obj, string Message )
 		{
 			StringBuilder sb = new StringBuilder( Message );
 			sb.Append( ": " );
@@ -295,7 +295,7 @@ namespace YATS
 		/// Same as Write, but after the log output a new row will be used for the next message.
 		/// </summary>
 		/// <param name="Obj">Any kind of object</param>
-		public virtual void WriteLine( object Obj )
+		public override void WriteLine( object Obj )
 		{
 			DoTheOutput( Obj.GetType().ToString(), true );
 		}

@@ -75,9 +75,7 @@ namespace YATS
 					// GetTraceLevel.
 					initialized = true;
 
-					// The cast throws for any IConfigurationUpdate that is not a YatsTraceSwitch,
-					// stopping the refresh of the rest.
-					foreach ( YatsTraceSwitch newswitch in AllTraceSwitches )
+					foreach ( IConfigurationUpdate newswitch in AllTraceSwitches )
 					{
 						// All trace switches are refreshed
 						newswitch.Update();

@@ -3,7 +3,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using log4net.Core;
 using log4net.Layout;
-using YatsNETClient;
 
 namespace YATS
 {
@@ -155,6 +154,12 @@ namespace YATS
         const string XML_FILE_FOOTER = @"</rs:data></xml>";
 
         public YatsXmlLayout()
+            : this(false)
+        {
+        }
+
+        public YatsXmlLayout(bool locationInfo)
+            : base(locationInfo)
         {
             YatsLog4NetSwitchManager.ActivateSwitchManager();
             Header = XML_FILE_HEADER;
@@ -171,11 +176,6 @@ namespace YATS
         }
 
         ~YatsXmlLayout()
-        {
-        }
-
-        public YatsXmlLayout(bool locationInfo)
-            : base(locationInfo)
         {
         }
 
