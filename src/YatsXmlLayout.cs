@@ -207,13 +207,18 @@ namespace YATS
             }
             int threadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
             string module = loggingEvent.LocationInformation.AssemblyName;
-            string source_loc;
+            string source_loc = "?";
             string function;
-            int pos = loggingEvent.LocationInformation.FileName.LastIndexOf("\\");
-            if (pos >= 0)
-                source_loc = loggingEvent.LocationInformation.FileName.Substring(pos + 1) + ":" + loggingEvent.LocationInformation.LineNumber;
-            else
-                source_loc = loggingEvent.LocationInformation.FileName + ":" + loggingEvent.LocationInformation.LineNumber;
+            int pos;
+            // Without debug symbols the event has no file name, and the file stays "?".
+            if (loggingEvent.LocationInformation.FileName != null)
+            {
+                pos = loggingEvent.LocationInformation.FileName.LastIndexOf("\\");
+                if (pos >= 0)
+                    source_loc = loggingEvent.LocationInformation.FileName.Substring(pos + 1) + ":" + loggingEvent.LocationInformation.LineNumber;
+                else
+                    source_loc = loggingEvent.LocationInformation.FileName + ":" + loggingEvent.LocationInformation.LineNumber;
+            }
             pos = loggingEvent.LocationInformation.ClassName.LastIndexOf(".");
             if (pos >= 0)
                 function = loggingEvent.LocationInformation.ClassName.Substring(pos + 1) + "." + loggingEvent.LocationInformation.MethodName;
