@@ -40,9 +40,10 @@ namespace YATS
 			Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "YatsTests.config"), ApplicationProperties.LomConfigFile);
 			Assert.Equal(1, CountSwitches("_DefaultTraceLevel_"));
 			Assert.Equal(1, CountSwitches("YatsTraceListener.Tests.dll"));
-			ApplicationProperties.PutModuleToLom("Added.Module.dll");
-			ApplicationProperties.PutModuleToLom("ADDED.module.DLL");
-			Assert.Equal(1, CountSwitches("Added.Module.dll"));
+			string module = "Added" + Guid.NewGuid().ToString("N") + ".dll";
+			ApplicationProperties.PutModuleToLom(module);
+			ApplicationProperties.PutModuleToLom(module.ToUpper());
+			Assert.Equal(1, CountSwitches(module));
 		}
 
 		/// <summary>

@@ -79,6 +79,7 @@ namespace YATS
 			{
 				Environment.CurrentDirectory = current;
 				AppDomain.Unload(domain);
+				Directory.Delete(folder, true);
 			}
 		}
 	}
