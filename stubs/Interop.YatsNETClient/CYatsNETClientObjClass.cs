@@ -9,7 +9,7 @@ namespace Interop.YatsNETClient
 	/// </summary>
 	public class CYatsNETClientObjClass : IYatsNETCallback
 	{
-		public virtual void ProcessStarted(string applicationName, string lomConfigFile, int bufferSize, int unicodeBuffer, int maxNumberOfInstances, int processId)
+		public void ProcessStarted(string applicationName, string lomConfigFile, int bufferSize, int unicodeBuffer, int maxNumberOfInstances, int processId)
 		{
 			Console.WriteLine("YATS ProcessStarted: application={0} lom={1} bufferSize={2} unicodeBuffer={3} maxNumberOfInstances={4} pid={5}",
 				applicationName, lomConfigFile, bufferSize, unicodeBuffer, maxNumberOfInstances, processId);
@@ -19,7 +19,7 @@ namespace Interop.YatsNETClient
 		/// Decodes the packet: its first four characters are the offsets of the assembly, the
 		/// file, the method and the message.
 		/// </summary>
-		public virtual void OutputYatsTrace(string trace, int processId, int threadId)
+		public void OutputYatsTrace(string trace, int processId, int threadId)
 		{
 			int file = trace[1];
 			int method = trace[2];
@@ -29,7 +29,7 @@ namespace Interop.YatsNETClient
 				trace.Substring(method, message - method), trace.Substring(message));
 		}
 
-		public virtual void NotifyYATS(string processName, string applicationName, string moduleName)
+		public void NotifyYATS(string processName, string applicationName, string moduleName)
 		{
 			Console.WriteLine("YATS Module: process={0} application={1} module={2}", processName, applicationName, moduleName);
 		}
