@@ -24,7 +24,7 @@ namespace YATS
     /// and this class.
     /// </summary>
     public static object LomFileLockObject = new Object();
-    private static string defaultTraceLevel = "INFO";
+    private static string defaultTraceLevel = "DEBUG";
 
     private static string defaultBufferSize = "8MB";
     private static readonly int MEGA_BYTE = 1024 * 1024;
@@ -48,8 +48,7 @@ namespace YATS
 
     /// <summary>
     /// Template for a new switch file with a single default switch; the DefaultTraceLevel setter
-    /// replaces the first "DEBUG" in it, so the level written comes from the last change that still
-    /// found "DEBUG".
+    /// puts its level in the switch's value.
     /// </summary>
     private static StringBuilder configFileSkeleton =
       new StringBuilder(
@@ -159,8 +158,8 @@ namespace YATS
     
     /// <summary>
     /// Settles the switch file path, LOMDirectory plus ApplicationName plus ".config", and makes
-    /// sure the file exists; if that directory denies access, it falls back to a "log" folder under
-    /// the application base.
+    /// sure the file exists; if that directory denies access or does not exist, it falls back to a
+    /// "log" folder under the application base.
     /// </summary>
     public static void CheckLomFile()
     {
@@ -182,7 +181,7 @@ namespace YATS
             // not kept.
             XmlDocument lomXmlDocument = GetXmlDocument();
           }
-          catch (UnauthorizedAccessException)
+          catch (Exception)
           {
             try
             {
@@ -190,7 +189,8 @@ namespace YATS
                 @"/log/" + ApplicationName + ".config";
 
               appLomConfigFile = log4net.Util.SystemInfo.ConvertToFullPath(appLomConfigFile.Trim());
-              WriteXmlFile(configFileSkeletonBytes);
+              // Creates or repairs the file there as above, keeping a switch file that is already there.
+              GetXmlDocument();
             }
             catch (Exception)
             {
@@ -218,10 +218,9 @@ namespace YATS
       get { return defaultTraceLevel; }
       set
       {
+        // The template's value always holds the current level, so every change reaches it.
+        configFileSkeleton.Replace("value=\"" + defaultTraceLevel + "\"", "value=\"" + value + "\"");
         defaultTraceLevel = value;
-        // Only an existing "DEBUG" is replaced, so after the first change to another level, later
-        // changes no longer reach the template.
-        configFileSkeleton.Replace("DEBUG", value);
       }
     }
 
@@ -423,19 +422,20 @@ namespace YATS
     /// <summary>
     /// Returns the switch document, first creating the file from the template if it is missing and
     /// recreating it if it has no switches or fails to load; if even that fails, an empty document
-    /// is returned.
+    /// is returned. A missing file that cannot be created throws.
     /// </summary>
     private static XmlDocument GetXmlDocument()
     {
       XmlDocument xmlDocument = new XmlDocument();
+      // A file that cannot be created throws to the caller, so CheckLomFile can fall back to the
+      // log folder.
+      if (!File.Exists(appLomConfigFile))
+      {
+        byte[] configFileSkeletonBytes = new UTF8Encoding(true).GetBytes(configFileSkeleton.ToString());
+        WriteXmlFile(configFileSkeletonBytes);
+      }
       try
       {
-        if (!File.Exists(appLomConfigFile))
-        {
-          byte[] configFileSkeletonBytes = new UTF8Encoding(true).GetBytes(configFileSkeleton.ToString());
-          WriteXmlFile(configFileSkeletonBytes);
-        }
-
         try
         {
           TryToOpenFile(appLomConfigFile);

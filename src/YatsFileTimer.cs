@@ -64,9 +64,9 @@ namespace YATS
         public static long GetTime(out long performanceCounter) 
         {
             performanceCounter = 0;
-            // GetTickCount wraps after about 49.7 days, and a deadline near the wrap may be passed
-            // right away or not for a long time.
-            if (m_TickCount < GetTickCount()) 
+            // GetTickCount wraps after about 49.7 days; comparing the 32-bit difference keeps the
+            // deadline right across the wrap.
+            if ((int)(GetTickCount() - m_TickCount) > 0) 
             {
                 SimplisticSynchronize();
             }
@@ -75,7 +75,7 @@ namespace YATS
             {
                 // Something bad happened, assume the call is not reliable and fallback
                 // to the lower resolution, but hopefully safer call.
-                return System.DateTime.Now.Ticks;
+                return System.DateTime.Now.ToFileTime();
             }
             performanceCounter = counter;
 

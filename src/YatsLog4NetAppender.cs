@@ -62,8 +62,8 @@ namespace YATS
 
 					XmlNodeList logNodeList = xmlDocument.SelectNodes("/configuration/log4net/appender");
 					XmlAttributeCollection attributes = null;
-					// attributes holds the last appender scanned, so if no YATS appender is found,
-					// the settings below come from the last appender in the config.
+					// attributes is left null when no YATS appender is found, and the settings below
+					// keep their defaults.
 					foreach (XmlNode logNode in logNodeList)
 					{
 						attributes = logNode.Attributes;
@@ -80,6 +80,7 @@ namespace YATS
 								}
 							}
 						}
+						attributes = null;
 					}
 
 					if(attributes != null)

@@ -119,14 +119,13 @@ namespace YATS
 						// find default trace level
 						XmlNode defaultLevelNode;
 						defaultLevelNode = xd.SelectSingleNode("/configuration/system.diagnostics/switches/add[@name='_DefaultTraceLevel_']");
-						// If the _DefaultTraceLevel_ node is missing this throws and the switches
-						// below are not read for this change.
-						XmlAttributeCollection coll = defaultLevelNode.Attributes;
-						XmlNode value = coll.GetNamedItem("value");
+						// Without a _DefaultTraceLevel_ node the default level stays and the switches
+						// below are still read.
+						XmlAttributeCollection coll = defaultLevelNode != null ? defaultLevelNode.Attributes : null;
+						XmlNode value = coll != null ? coll.GetNamedItem("value") : null;
 						if(value!=null)
 						{
-							// An unknown value sets DefaultTraceLevel to Debug but leaves the
-							// string in ApplicationProperties unchanged.
+							// An unknown value counts as DEBUG.
 							switch(value.InnerText.ToUpper())
 							{
 								case "DEBUG":
@@ -147,6 +146,7 @@ namespace YATS
 									break;
 								default:
 									DefaultTraceLevel = Level.Debug;
+									ApplicationProperties.DefaultTraceLevel = "DEBUG";
 									break;
 							}
 						}
@@ -231,9 +231,9 @@ namespace YATS
 						catch(Exception )
 						{
 							name = assembly.GetName().Name;
-							// A null entry assembly, as in some hosts, throws here and the module
-							// is not reported.
-							if(name.Equals(Assembly.GetEntryAssembly().GetName().Name))
+							// A host with no entry assembly gives every module ".dll".
+							Assembly entryAssembly = Assembly.GetEntryAssembly();
+							if(entryAssembly != null && name.Equals(entryAssembly.GetName().Name))
 							{
 								name = name + ".exe";
 							}
@@ -284,11 +284,11 @@ namespace YATS
 				}
 				catch(Exception ) {}
 
-				// The same "> 0" rule means a module name starting with "interop." or
-				// "log4net.dll" is not ignored here.
-				if(assembly.ManifestModule.Name.IndexOf("log4net.dll", StringComparison.InvariantCultureIgnoreCase)>0 ||
-					assembly.ManifestModule.Name.IndexOf("interop.", StringComparison.InvariantCultureIgnoreCase)>0||
-					assembly.ManifestModule.Name.IndexOf("yatstracelistener.dll", StringComparison.InvariantCultureIgnoreCase)>0)
+				// A module name is matched from its first character on, so "log4net.dll" itself is
+				// ignored.
+				if(assembly.ManifestModule.Name.IndexOf("log4net.dll", StringComparison.InvariantCultureIgnoreCase)>=0 ||
+					assembly.ManifestModule.Name.IndexOf("interop.", StringComparison.InvariantCultureIgnoreCase)>=0||
+					assembly.ManifestModule.Name.IndexOf("yatstracelistener.dll", StringComparison.InvariantCultureIgnoreCase)>=0)
 				{return true;}
 
 				// Only the first company attribute is checked.

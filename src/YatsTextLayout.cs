@@ -35,9 +35,9 @@ namespace YATS
 			DateTime dateTime;
 			long timestamp;
 			long extranumber;
-			// The counter and timestamp are taken together so event numbers rise with time;
-			// m_Counter is static but the lock is per instance, so two layouts can race on it.
-			lock(this)
+			// The counter and timestamp are taken together so event numbers rise with time; the lock
+			// is static like m_Counter, so all text layouts share it.
+			lock(m_CounterLock)
 			{
 				eventNumber = m_Counter++;
 				timestamp = YatsFileTimer.GetTime(out extranumber);
@@ -150,6 +150,7 @@ namespace YATS
 			writer.WriteLine();
 		}
 		static private ulong m_Counter = 1;
+		static private object m_CounterLock = new object();
 
 	}
 }

@@ -534,6 +534,7 @@ namespace YATS
 		/// <param name="DoCRLF">Use crlf at the end?</param>
 		private void DoTheOutput( String Message, bool DoCRLF )
 		{
+			if ( TurnAllOff ) return;
 			LocationInfo GetCallerInfo = new LocationInfo( ThisDeclaringType );
 			string applicationName = GetCallerInfo.Assembly;
 			// The caller's assembly name is used as the switch name, so each assembly can be
@@ -575,8 +576,7 @@ namespace YATS
 				catch (System.Exception ) {}
 			}
 			
-			// Debugger output is independent of the COM path and needs both ShowDebugLog and
-			// TurnAllOff off.
+			// Debugger output also needs ShowDebugLog.
 			if ( (TurnAllOff == false)
 				&& ShowDebugLog && Debugger.IsLogging() )
 			{
@@ -602,7 +602,7 @@ namespace YATS
 			// ReflectedType is null for global methods, which throws here.
 			String ClassName = CallerMethod.ReflectedType.Name;
 			// Frames from the trace plumbing are left out of the stack text.
-			if ( "BugslayerTraceListener" == ClassName
+			if ( "YatsTraceListener" == ClassName
 				|| "TraceInternal" == ClassName
 				|| "Debug" == ClassName
 				|| "Trace" == ClassName

@@ -34,8 +34,7 @@ namespace YATS
 		/// </summary>
 		~YatsTraceSwitch()
 		{
-			// Runs on the finalizer thread and touches an unsynchronized ArrayList, and the list
-			// holds the switch, so this never runs while it is registered.
+			// The manager's list holds the switch, so this never runs while it is registered.
 			YatsTraceSwitchManager.RemoveSwitch(this);
 		}
 

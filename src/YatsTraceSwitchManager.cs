@@ -47,9 +47,11 @@ namespace YATS
 		/// <param name="obj">Any object that is configurable</param>
 		public static void AddSwitch(IConfigurationUpdate obj)
 		{
-			// AllTraceSwitches is an ArrayList without locking; adding during Update's loop makes
-			// that loop throw and stop.
-			AllTraceSwitches.Add( obj );
+			// Locked like Update's loop, so a switch created while the watcher refreshes waits.
+			lock(AllTraceSwitches)
+			{
+				AllTraceSwitches.Add( obj );
+			}
 		}
 
 		/// <summary>
@@ -58,7 +60,10 @@ namespace YATS
 		/// <param name="obj">Any object that is configurable</param>
 		public static void RemoveSwitch(IConfigurationUpdate obj)
 		{
-			AllTraceSwitches.Remove( obj );
+			lock(AllTraceSwitches)
+			{
+				AllTraceSwitches.Remove( obj );
+			}
 		}
 
 		/// <summary>
@@ -75,10 +80,13 @@ namespace YATS
 					// GetTraceLevel.
 					initialized = true;
 
-					foreach ( IConfigurationUpdate newswitch in AllTraceSwitches )
+					lock(AllTraceSwitches)
 					{
-						// All trace switches are refreshed
-						newswitch.Update();
+						foreach ( IConfigurationUpdate newswitch in AllTraceSwitches )
+						{
+							// All trace switches are refreshed
+							newswitch.Update();
+						}
 					}
 				}
 				catch (System.Exception ) {}

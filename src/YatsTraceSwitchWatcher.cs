@@ -22,9 +22,12 @@ namespace YATS
 		/// </summary>
 		public static void Close()
 		{
-			// Throws NullReferenceException if Initialize failed or Close is called twice.
-			watcher.EnableRaisingEvents = false;
-			watcher = null;
+			// Does nothing if Initialize failed or Close was called before.
+			if(watcher != null)
+			{
+				watcher.EnableRaisingEvents = false;
+				watcher = null;
+			}
 		}
 
 

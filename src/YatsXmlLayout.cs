@@ -9,6 +9,7 @@ namespace YATS
     public class YatsXmlLayout : XmlLayoutBase
     {
         static ulong m_Counter = 1;
+        static object m_CounterLock = new object();
 
         const string PREFIX = "log4net";
         const string ELM_ROW = "z:row";
@@ -199,7 +200,7 @@ namespace YATS
             System.DateTime dateTime;
             long time;
             long time_in_sec;
-            lock (this)
+            lock (m_CounterLock)
             {
                 counter = m_Counter++;
                 time = YatsFileTimer.GetTime(out time_in_sec);

@@ -69,6 +69,46 @@ namespace YATS
 		}
 
 		/// <summary>
+		/// A LOMDirectory that does not exist gives a switch file in the "log" folder under the
+		/// application base.
+		/// </summary>
+		[Fact]
+		public void MissingLomDirectoryFallsBackToTheLogFolder()
+		{
+			Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log"));
+			Assert.Equal("in the log folder", TestSupport.RunInDomain("[YATS]\nLOMDirectory={folder}/missing/\n", "<configuration />", FindSwitchFile));
+		}
+
+		private static void FindSwitchFile()
+		{
+			ApplicationProperties.CheckLomFile();
+			string file = ApplicationProperties.LomConfigFile;
+			bool inLogFolder = File.Exists(file) && Path.GetDirectoryName(file) == Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log");
+			if (inLogFolder)
+			{
+				File.Delete(file);
+			}
+			AppDomain.CurrentDomain.SetData("result", inLogFolder ? "in the log folder" : file);
+		}
+
+		/// <summary>
+		/// Close does nothing when Initialize found no switch file, or when Close came before.
+		/// </summary>
+		[Fact]
+		public void WatcherCloseWithoutAWatcherDoesNothing()
+		{
+			Assert.Equal("closed", TestSupport.RunInDomain("", "<configuration />", CloseWatcherTwice));
+		}
+
+		private static void CloseWatcherTwice()
+		{
+			YatsTraceSwitchWatcher.Initialize();
+			YatsTraceSwitchWatcher.Close();
+			YatsTraceSwitchWatcher.Close();
+			AppDomain.CurrentDomain.SetData("result", "closed");
+		}
+
+		/// <summary>
 		/// Counts the updates that the switch manager hands to a registered object that is not a
 		/// trace switch.
 		/// </summary>
