@@ -125,7 +125,7 @@ namespace YATS
         try
         {
           StringBuilder result = new StringBuilder();
-          int wert = GetPrivateProfileString("YATS", "BufferSize", defaultBufferSize, result, 100, "YATS.INI");
+          GetPrivateProfileString("YATS", "BufferSize", defaultBufferSize, result, 100, "YATS.INI");
           string strResult = result.ToString();
           // A value equal to the default "8MB" is skipped because bufferSize already holds 8 MB.
           if (strResult.Length > 0 && strResult != defaultBufferSize)
@@ -167,8 +167,6 @@ namespace YATS
       {
         try
         {
-          byte[] configFileSkeletonBytes = new UTF8Encoding(true).GetBytes(configFileSkeleton.ToString());
-
           try
           {
             StringBuilder result = new StringBuilder(2048);
@@ -179,7 +177,7 @@ namespace YATS
             appLomConfigFile = log4net.Util.SystemInfo.ConvertToFullPath(appLomConfigFile.Trim());
             // Loading here creates or repairs the file as a side effect; the document itself is
             // not kept.
-            XmlDocument lomXmlDocument = GetXmlDocument();
+            GetXmlDocument();
           }
           catch (Exception)
           {

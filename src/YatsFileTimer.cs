@@ -82,7 +82,7 @@ namespace YATS
             long counts = counter - m_ReferenceCounter;
             // Elapsed counts are turned into 100 ns ticks with rounding, e.g. 3000000 counts at 10
             // MHz give 3000000 ticks, 0.3 s.
-            long ticks = (long) ((double)counts / (double)m_Frequency * 10000000 + 0.5);
+            long ticks = (long) ((double)counts / m_Frequency * 10000000 + 0.5);
             // Joins the two 32-bit FILETIME halves; the low half is cast to uint so it is not
             // sign-extended.
             long time = ((long)m_ReferenceFileTime.dwHighDateTime << 32) + (uint)m_ReferenceFileTime.dwLowDateTime;

@@ -312,7 +312,6 @@ namespace YATS
 			LogMessage.Append(sFile);
 			LogMessage.Append(sMethod);
 
-      int dbgLvl = Level.Debug.Value;
 			// A null loggingEvent passes the checks above but throws here.
 			if(loggingEvent.Level.Equals(Level.Debug)) LogMessage.Append("DBG: ");
 			else if(loggingEvent.Level.Equals(Level.Info)) LogMessage.Append("INF: ");

@@ -30,7 +30,6 @@ namespace YATS
         {
           YatsSwitchManagerBase.UpdateBase();
 
-          ILoggerRepository repository = LogManager.GetRepository();
           Hierarchy hierarchy = (Hierarchy)LogManager.GetRepository();
 
           foreach (string switchKey in YatsSwitchManagerBase.switchSettings.AllKeys)
@@ -61,8 +60,7 @@ namespace YATS
                 if (extensionUpper == ".EXE" || extensionUpper == ".DLL")
                 {
                   // remove file extension for Yats-compatible behaviour
-                  int newLength = occurrence;
-                  string switchKeyWithoutExtension = switchKey.Substring(0, newLength);
+                  string switchKeyWithoutExtension = switchKey.Substring(0, occurrence);
                   if (switchKeyWithoutExtension != "")
                   {
                     logger = hierarchy.GetLogger(switchKeyWithoutExtension) as Logger;

@@ -88,8 +88,6 @@ namespace YATS
 			}
 			catch(System.Exception){}
 
-			// level is never read.
-			int level = Level.Debug.Value;
 			string traceLevel;
 
 			// Call our own function to display only DGB:, ERR: or INF:

@@ -54,10 +54,8 @@ namespace YATS
 		{
 			if (YatsTraceSwitchManager.Initialized)
 			{
-				int newlevel = 
-					YatsTraceSwitchManager.GetTraceLevel(DisplayName);
-					// Goes through OnSwitchSettingChanged, which clamps the value to 0..4.
-					SwitchSetting = newlevel;
+				// Goes through OnSwitchSettingChanged, which clamps the value to 0..4.
+				SwitchSetting = YatsTraceSwitchManager.GetTraceLevel(DisplayName);
 			}
 		}
 

@@ -225,7 +225,6 @@ namespace YATS
                 function = loggingEvent.LocationInformation.ClassName.Substring(pos + 1) + "." + loggingEvent.LocationInformation.MethodName;
             else
                 function = loggingEvent.LocationInformation.ClassName + "." + loggingEvent.LocationInformation.MethodName;
-            int onlyLogLevel = Level.Debug.Value;
             string prefixLogLevel;
             if (loggingEvent.Level.Equals(Level.Debug))
                 prefixLogLevel = "DBG: ";
