@@ -49,8 +49,8 @@ namespace YATS
         // Debug, TraceInternal and TraceListener frames; c carries over from one pass to the next.
         for (c = 0; c < stackTrace.FrameCount; c++)
         {
-          StackFrame robotStack = stackTrace.GetFrame(c);
-          if (robotStack != null && robotStack.GetMethod().DeclaringType == callerStackBoundaryDeclaringType)
+          StackFrame stackFrame = stackTrace.GetFrame(c);
+          if (stackFrame != null && stackFrame.GetMethod().DeclaringType == callerStackBoundaryDeclaringType)
           {
             break;
           }
@@ -58,8 +58,8 @@ namespace YATS
         for (; c < stackTrace.FrameCount; c++)
         {
           // find not YatsLog4NetAppender entries, there are 2 or 3 entries stacked for 1 log call (append method, and so on)
-          StackFrame robotStack = stackTrace.GetFrame(c);
-          if (robotStack != null && robotStack.GetMethod().DeclaringType != callerStackBoundaryDeclaringType)
+          StackFrame stackFrame = stackTrace.GetFrame(c);
+          if (stackFrame != null && stackFrame.GetMethod().DeclaringType != callerStackBoundaryDeclaringType)
           {
             // Service or robot log call found
             break;
@@ -68,16 +68,16 @@ namespace YATS
         for (; c < stackTrace.FrameCount; c++)
         {
           // remove logging entries, there are 2 or 3 entries stacked for 1 log call (Info, Debug, and so on)
-          StackFrame robotStack = stackTrace.GetFrame(c);
+          StackFrame stackFrame = stackTrace.GetFrame(c);
           // A frame with no method or reflected type also ends the search and becomes the caller.
-          if (robotStack != null && 
-            (robotStack.GetMethod() == null ||
-            robotStack.GetMethod().ReflectedType == null ||
-            robotStack.GetMethod().ReflectedType.Name == null ||
-            (   robotStack.GetMethod().ReflectedType.Name != "TraceInternal" &&
-                robotStack.GetMethod().ReflectedType.Name != "Debug" &&
-                robotStack.GetMethod().ReflectedType.Name != "Trace" &&
-                robotStack.GetMethod().ReflectedType.Name != "TraceListener"
+          if (stackFrame != null && 
+            (stackFrame.GetMethod() == null ||
+            stackFrame.GetMethod().ReflectedType == null ||
+            stackFrame.GetMethod().ReflectedType.Name == null ||
+            (   stackFrame.GetMethod().ReflectedType.Name != "TraceInternal" &&
+                stackFrame.GetMethod().ReflectedType.Name != "Debug" &&
+                stackFrame.GetMethod().ReflectedType.Name != "Trace" &&
+                stackFrame.GetMethod().ReflectedType.Name != "TraceListener"
             )
             )
             )
@@ -90,11 +90,11 @@ namespace YATS
         if (c < stackTrace.FrameCount)
 				{
           //Try to get a single Frame instantiated before (here ist this the service or robot)
-          StackFrame robotStack = stackTrace.GetFrame(c);
+          StackFrame stackFrame = stackTrace.GetFrame(c);
 
-          if (robotStack != null)
+          if (stackFrame != null)
 					{
-						MethodBase method = robotStack.GetMethod();
+						MethodBase method = stackFrame.GetMethod();
 
 						try
 						{
@@ -121,14 +121,14 @@ namespace YATS
 
                         try
                         {
-                            string fileName = robotStack.GetFileName();
+                            string fileName = stackFrame.GetFileName();
 
                             if (fileName != null)
                             {
                                 fileName = fileName.Substring(fileName.LastIndexOf("\\") + 1);
                                 // File name without directory plus line, e.g. "Foo.cs:42"; line
                                 // numbers come only when debug symbols are present.
-                                m_fileName = fileName + ":" + robotStack.GetFileLineNumber().ToString(System.Globalization.NumberFormatInfo.InvariantInfo);
+                                m_fileName = fileName + ":" + stackFrame.GetFileLineNumber().ToString(System.Globalization.NumberFormatInfo.InvariantInfo);
                             }
                         }
                         catch (Exception) { }

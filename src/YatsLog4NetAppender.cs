@@ -300,14 +300,14 @@ namespace YATS
 			// Packet layout: four marker chars, starting at 4 and increased by each field length,
 			// then assembly, file and method. E.g. lengths 8, 10, 12 give markers 4, 12, 22, 34.
 			StringBuilder LogMessage = new StringBuilder(2048);
-			char SEQUENCE_START = (char)4;  // PacketFormat
-			LogMessage.Append(SEQUENCE_START);
-			SEQUENCE_START += (char)sAssembly.Length;
-			LogMessage.Append(SEQUENCE_START);
-			SEQUENCE_START += (char)sFile.Length;
-			LogMessage.Append(SEQUENCE_START);
-			SEQUENCE_START += (char)sMethod.Length;
-			LogMessage.Append(SEQUENCE_START);
+			char marker = (char)4;  // PacketFormat
+			LogMessage.Append(marker);
+			marker += (char)sAssembly.Length;
+			LogMessage.Append(marker);
+			marker += (char)sFile.Length;
+			LogMessage.Append(marker);
+			marker += (char)sMethod.Length;
+			LogMessage.Append(marker);
 			LogMessage.Append(sAssembly);
 			LogMessage.Append(sFile);
 			LogMessage.Append(sMethod);
@@ -332,15 +332,15 @@ namespace YATS
 			{
 				LogMessage.Append(" (");
 
-        bool flag = true;
+        bool first = true;
         foreach (DictionaryEntry entry in RuntimeContextScope<RuntimeContext>.Current.Elements)
 				{
-					if (flag == false)
+					if (first == false)
 					{
 						LogMessage.Append(", ");
 					}
 					LogMessage.Append(entry.Value);
-					flag = false;
+					first = false;
 				}
       
 				LogMessage.Append(") ");

@@ -156,9 +156,9 @@ namespace YATS
 						switchNodes = xd.SelectNodes("/configuration/system.diagnostics/switches/add");
 
 						//read all switch settings and add them to the Hashtable switchSettings
-						foreach(XmlNode switches in switchNodes)
+						foreach(XmlNode switchNode in switchNodes)
 						{
-							XmlAttributeCollection innerColl = switches.Attributes;
+							XmlAttributeCollection innerColl = switchNode.Attributes;
 							//use the xml file settings only if the settings are turned on
 							if(innerColl.GetNamedItem("on").InnerText.ToUpper() == "TRUE")
 							{

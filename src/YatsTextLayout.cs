@@ -34,13 +34,13 @@ namespace YATS
 			ulong eventNumber;
 			DateTime dateTime;
 			long timestamp;
-			long extranumber;
+			long performanceCounter;
 			// The counter and timestamp are taken together so event numbers rise with time; the lock
 			// is static like m_Counter, so all text layouts share it.
 			lock(m_CounterLock)
 			{
 				eventNumber = m_Counter++;
-				timestamp = YatsFileTimer.GetTime(out extranumber);
+				timestamp = YatsFileTimer.GetTime(out performanceCounter);
 				dateTime = System.DateTime.FromFileTime(timestamp);
 			}
 
@@ -137,7 +137,7 @@ namespace YATS
             // second, e.g. 134...1234567 prints as ".1234567".
             writer.Write("{0}:{1}:{2}.{3:0000000}", dateTime.Hour.ToString("00"), dateTime.Minute.ToString("00"), dateTime.Second.ToString("00"), timestamp % 10000000);
 			writer.Write("\t" );
-			writer.Write(extranumber.ToString());
+			writer.Write(performanceCounter.ToString());
 			writer.Write("\t" );
 			writer.Write(traceLevel);
 

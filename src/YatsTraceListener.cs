@@ -357,8 +357,8 @@ namespace YATS
 							string name = attribute.InnerText;
 							if(name != null)
 							{
-								int anr = name.ToUpper().IndexOf("YATS.YATSTRACELISTENER");
-								if(anr >= 0)
+								int occurrence = name.ToUpper().IndexOf("YATS.YATSTRACELISTENER");
+								if(occurrence >= 0)
 								{
 									break;
 								}
@@ -535,11 +535,11 @@ namespace YATS
 		private void DoTheOutput( String Message, bool DoCRLF )
 		{
 			if ( TurnAllOff ) return;
-			LocationInfo GetCallerInfo = new LocationInfo( ThisDeclaringType );
-			string applicationName = GetCallerInfo.Assembly;
+			LocationInfo callerInfo = new LocationInfo( ThisDeclaringType );
+			string assemblyName = callerInfo.Assembly;
 			// The caller's assembly name is used as the switch name, so each assembly can be
 			// turned off on its own.
-			if (YatsTraceSwitchManager.GetTraceLevel(applicationName) == (int)System.Diagnostics.TraceLevel.Off)
+			if (YatsTraceSwitchManager.GetTraceLevel(assemblyName) == (int)System.Diagnostics.TraceLevel.Off)
 			{
 				return;
 			}
@@ -552,18 +552,18 @@ namespace YATS
 			//Protocol to YatsVCClient: The first position in the buffer which will be the assembly name text
 			sb.Append(filePosition);
 			//Protocol to YatsVCClient
-			filePosition = Convert.ToChar( filePosition + Convert.ToUInt16( GetCallerInfo.Assembly.Length ));
+			filePosition = Convert.ToChar( filePosition + Convert.ToUInt16( callerInfo.Assembly.Length ));
 			sb.Append( filePosition );
 			//Protocol to YatsVCClient
-			filePosition = Convert.ToChar( filePosition + Convert.ToUInt16( GetCallerInfo.FileName.Length ));
+			filePosition = Convert.ToChar( filePosition + Convert.ToUInt16( callerInfo.FileName.Length ));
 			sb.Append( filePosition );
 			//Protocol to YatsVCClient
-			filePosition = Convert.ToChar( filePosition + Convert.ToUInt16( GetCallerInfo.ClassAndMethodName.Length ));
+			filePosition = Convert.ToChar( filePosition + Convert.ToUInt16( callerInfo.ClassAndMethodName.Length ));
 			sb.Append( filePosition );
 			
-			sb.Append( GetCallerInfo.Assembly );
-			sb.Append( GetCallerInfo.FileName );
-			sb.Append( GetCallerInfo.ClassAndMethodName );
+			sb.Append( callerInfo.Assembly );
+			sb.Append( callerInfo.FileName );
+			sb.Append( callerInfo.ClassAndMethodName );
 
 			sb.Append( Message );
 			if (YatsNETClient.YatsNETClientObj != null)
@@ -581,7 +581,7 @@ namespace YATS
 				&& ShowDebugLog && Debugger.IsLogging() )
 			{
                 Debugger.Log(0, null, Message);
-                Debugger.Log(0, null, GetCallerInfo.FullInfo);
+                Debugger.Log(0, null, callerInfo.FullInfo);
 				if ( DoCRLF )
 				{
                     Debugger.Log(0, null, "\r\n");
@@ -620,8 +620,8 @@ namespace YATS
 			sb.Append( CallerMethod.Name );
 			sb.Append( "(" );
 
-			ParameterInfo[] Parametres = CallerMethod.GetParameters();
-			if ( 0 != Parametres.Length )
+			ParameterInfo[] Parameters = CallerMethod.GetParameters();
+			if ( 0 != Parameters.Length )
 			{
 				sb.Append( "...)" );
 			}

@@ -82,10 +82,10 @@ namespace YATS
 
 					lock(AllTraceSwitches)
 					{
-						foreach ( IConfigurationUpdate newswitch in AllTraceSwitches )
+						foreach ( IConfigurationUpdate traceSwitch in AllTraceSwitches )
 						{
 							// All trace switches are refreshed
-							newswitch.Update();
+							traceSwitch.Update();
 						}
 					}
 				}

@@ -27,7 +27,7 @@ namespace YATS
 
         private string nonPrintables;
 
-        static char[] szTemp = new char[200];
+        static char[] nonPrintableChars = new char[200];
 
         // Special characters + Non-Ascii (Umlaute etc.)
         private string ReplaceNonPrintableChars(string inputString)
@@ -169,11 +169,11 @@ namespace YATS
             int i = 0;
             for (char j = (char)1; j < 32; j++)
                 if (j != 9) // Ignore Tab
-                    szTemp[i++] = j;
+                    nonPrintableChars[i++] = j;
             for (char j = (char)127; j < 256; j++)
-                szTemp[i++] = j;
-            szTemp[i++] = '\0';
-            nonPrintables = "[" + new string(szTemp, 0, i - 1) + "]";
+                nonPrintableChars[i++] = j;
+            nonPrintableChars[i++] = '\0';
+            nonPrintables = "[" + new string(nonPrintableChars, 0, i - 1) + "]";
         }
 
         ~YatsXmlLayout()
@@ -199,11 +199,11 @@ namespace YATS
             ulong counter;
             System.DateTime dateTime;
             long time;
-            long time_in_sec;
+            long performanceCounter;
             lock (m_CounterLock)
             {
                 counter = m_Counter++;
-                time = YatsFileTimer.GetTime(out time_in_sec);
+                time = YatsFileTimer.GetTime(out performanceCounter);
                 dateTime = System.DateTime.FromFileTime(time);
             }
             int threadId = System.Threading.Thread.CurrentThread.ManagedThreadId;
@@ -248,7 +248,7 @@ namespace YATS
             writer.WriteAttributeString(ATTR_CLASS, function);
             writer.WriteAttributeString(ATTR_DATE, dateTime.Year.ToString("0000") + "." + dateTime.Month.ToString("00") + "." + dateTime.Day.ToString("00"));
             writer.WriteAttributeString(ATTR_TIME, dateTime.Hour.ToString("00") + ":" + dateTime.Minute.ToString("00") + ":" + dateTime.Second.ToString("00") + "." + (time % 10000000).ToString("0000000"));
-            writer.WriteAttributeString(ATTR_TIME_IN_SEC, time_in_sec.ToString());
+            writer.WriteAttributeString(ATTR_TIME_IN_SEC, performanceCounter.ToString());
             writer.WriteStartAttribute(null, ATTR_MESSAGE, null);
             writer.WriteString(prefixLogLevel);
             writer.WriteRaw(ReplaceNonPrintableChars(loggingEvent.RenderedMessage));
