@@ -75,7 +75,7 @@ namespace YATS
 		protected override void OnSwitchSettingChanged()
 		{
 			int newValue = SwitchSetting;
-			if( newValue < 0) 
+			if( newValue < (int)TraceLevel.Off) 
 			{ 
 				Trace.WriteLine(
 					"TraceLevel = " + newValue + 
@@ -84,17 +84,17 @@ namespace YATS
 					);
 				// Setting SwitchSetting calls this method again; the clamped value passes and the
 				// recursion ends.
-				SwitchSetting = 0;
+				SwitchSetting = (int)TraceLevel.Off;
 				return;
 			}
-			if( newValue > 4)
+			if( newValue > (int)TraceLevel.Verbose)
 			{
 				Trace.WriteLine(
 					"TraceLevel = " + newValue + 
 					" is too high, should be <= 4 ",
 					this.DisplayName
 					);
-				SwitchSetting = 4;
+				SwitchSetting = (int)TraceLevel.Verbose;
 				return;
 			}		
 		}

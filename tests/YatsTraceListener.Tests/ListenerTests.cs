@@ -39,7 +39,7 @@ namespace YATS
 			});
 			try
 			{
-				Assert.True(TestSupport.WaitFor(delegate { return YatsTraceSwitchManager.GetTraceLevel("YatsTraceListener.Tests.dll") == 0; }));
+				Assert.True(TestSupport.WaitFor(delegate { return YatsTraceSwitchManager.GetTraceLevel("YatsTraceListener.Tests.dll") == (int)TraceLevel.Off; }));
 				using (ConsoleCapture capture = new ConsoleCapture())
 				{
 					Trace.WriteLine("silenced");
@@ -49,7 +49,7 @@ namespace YATS
 			finally
 			{
 				TestSupport.EditSwitchFile(delegate { return original; });
-				TestSupport.WaitFor(delegate { return YatsTraceSwitchManager.GetTraceLevel("YatsTraceListener.Tests.dll") == 4; });
+				TestSupport.WaitFor(delegate { return YatsTraceSwitchManager.GetTraceLevel("YatsTraceListener.Tests.dll") == (int)TraceLevel.Verbose; });
 			}
 		}
 
